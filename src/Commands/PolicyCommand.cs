@@ -36,14 +36,14 @@ public static class PolicyCommand
             case "allow":
                 policy.Add(
                     SingleText(rest, PatternStdin, "motif", "policy allow (<motif> | --pattern-stdin)"),
-                    allow: true);
+                    toAllowList: true);
                 // The Add, AddUpload and Remove calls are expected to persist their own changes,
                 // because Run returns right after them.
                 return (int)ExitCodes.Success;
             case "deny":
                 policy.Add(
                     SingleText(rest, PatternStdin, "motif", "policy deny (<motif> | --pattern-stdin)"),
-                    allow: false);
+                    toAllowList: false);
                 return (int)ExitCodes.Success;
             case "allow-upload":
                 policy.AddUpload(

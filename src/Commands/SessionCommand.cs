@@ -61,7 +61,7 @@ public static class SessionCommand
         // At most one optional id is accepted. A null id leaves the choice of id to the store. The
         // id goes to the output stream alone so a skill can capture it, and the human-readable
         // message goes to diagnostics.
-        SessionInfo session = store.Create(args.Count == 1 ? args[0] : null, adopt: true);
+        SessionInfo session = store.Create(args.Count == 1 ? args[0] : null, explicitStart: true);
         Terminal.Out(session.Id);
         Terminal.Diagnostic($"session démarrée : {session.Id}");
         return (int)ExitCode.Success;

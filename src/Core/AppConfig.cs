@@ -62,7 +62,7 @@ public sealed class HostConfig
         }
         bool compatible = Type == HostTypeEnum.Winrm
             ? AuthMethod is AuthMethodEnum.Negotiate or AuthMethodEnum.Basic
-            : AuthMethod is AuthMethodEnum.Key or AuthMethodEnum.Password;
+            : AuthMethod is AuthMethodEnum.PrivateKey or AuthMethodEnum.Password;
         if (!compatible)
         {
             throw new CliException(

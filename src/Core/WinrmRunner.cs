@@ -295,8 +295,8 @@ public sealed class WinrmRunner : IDisposable
         bool trailing = RemotePath.EndsWithSeparator(remotePath);
         string trimmed = RemotePath.TrimTrailingSeparator(remotePath);
 
-        var stdout = new CappedBuffer(capacity: 64 * 1024);
-        var stderr = new CappedBuffer(capacity: 64 * 1024);
+        var stdout = new CappedBuffer(maxBytes: 64 * 1024);
+        var stderr = new CappedBuffer(maxBytes: 64 * 1024);
         var probe = Execute(TransferScripts.BuildProbe(trimmed), timeout, stdout.Write, stderr.Write);
         if (probe.TimedOut || probe.RemoteExitCode is not 0)
         {
@@ -357,8 +357,8 @@ public sealed class WinrmRunner : IDisposable
         var arguments = "-NoProfile -NonInteractive -EncodedCommand " + PowerShellEnvelope.EncodeCommand(TransferScripts.BuildReceiver(destinationPath));
         string commandId = StartCommand("powershell.exe", arguments, consoleModeStdin: false);
 
-        var stdout = new CappedBuffer(capacity: 64 * 1024);
-        var stderr = new CappedBuffer(capacity: 64 * 1024);
+        var stdout = new CappedBuffer(maxBytes: 64 * 1024);
+        var stderr = new CappedBuffer(maxBytes: 64 * 1024);
 
         try
         {

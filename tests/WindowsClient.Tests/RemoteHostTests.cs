@@ -80,8 +80,9 @@ public sealed class RemoteHostTests(StandInHost host) : IClassFixture<StandInHos
         config["hosts"]!["w2"]!["certificateThumbprint"] = new string('A', 64);
         config["hosts"]!["s1"]!["hostKeyFingerprint"] = "SHA256:changed";
         File.WriteAllText(configPath, config.ToJsonString());
-        Assert.Contains("empreinte du certificat serveur inattendue", w.Run(null, "host", "test", "w2").Err);
-        Assert.Equal(255, w.Run(null, "host", "test", "w2").Code);
+        var changed = w.Run(null, "host", "test", "w2");
+        Assert.Equal(255, changed.Code);
+        Assert.Contains("empreinte du certificat serveur inattendue", changed.Err);
         Assert.Equal(255, w.Run(null, "host", "test", "s1").Code);
     }
 

@@ -3,9 +3,9 @@ namespace WindowsClient.Console.Core;
 /// <summary>Codes de sortie des erreurs levées par la politique et les transports (voir Program).</summary>
 public static class CliExitCode
 {
-    public const int PolicyDeny = 250;
-    public const int ParseError = 252;
-    public const int TransportError = 255;
+    public const int PolicyDeny = ExitCodes.ConfigError;
+    public const int ParseError = ExitCodes.ClientError;
+    public const int TransportError = ExitCodes.TransportError;
 }
 
 /// <summary>Codes de sortie du CLI (table de <c>--help</c>).</summary>
@@ -25,8 +25,8 @@ public static class ExitCodes
 /// <summary>Codes de sortie de upload et session.</summary>
 public enum ExitCode
 {
-    Success = 0,
-    ExecutionFailure = 250,
-    UsageError = 252,
-    UploadNotAllowed = 253,
+    Success = ExitCodes.Success,
+    ExecutionFailure = ExitCodes.ConfigError,
+    UsageError = ExitCodes.ClientError,
+    UploadNotAllowed = ExitCodes.PolicyUnknown,
 }

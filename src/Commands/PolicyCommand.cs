@@ -71,17 +71,17 @@ public static class PolicyCommand
             // The suggestion uses a PowerShell here-string, whose single-quote form leaves the
             // command unexpanded.
             yield return "la commande contient un guillemet double — passer le motif sur stdin :";
-            yield return "  @'";
-            yield return "  " + command;
-            yield return "  '@ | windows-client policy allow --pattern-stdin   # autoriser toujours";
+            yield return "@'";
+            yield return command;
+            yield return "'@ | windows-client policy allow --pattern-stdin   # autoriser toujours";
             yield return "(même forme avec `policy deny` pour refuser toujours)";
             yield break;
         }
 
-        // The command is wrapped in single quotes; a command that itself contains a single quote
-        // would end the quoting early.
-        yield return $"windows-client policy allow '{command}'   # autoriser toujours";
-        yield return $"windows-client policy deny  '{command}'   # refuser toujours";
+        // The command is wrapped in single quotes; a single quote inside it is doubled, as
+        // PowerShell reads it in a single-quoted string.
+        yield return $"windows-client policy allow '{command.Replace("'", "''")}'   # autoriser toujours";
+        yield return $"windows-client policy deny  '{command.Replace("'", "''")}'   # refuser toujours";
     }
 
     private static int Check(PolicyStore policy, string command)

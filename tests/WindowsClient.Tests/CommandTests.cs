@@ -99,6 +99,7 @@ public sealed class CommandTests
         var unknown = w.Run(null, "exec", "--host", "w1", "--", "Get-Item", @"C:\x");
         Assert.Equal(253, unknown.Code);
         Assert.Contains(@"windows-client policy allow 'Get-Item C:\x'", unknown.Err);
+        Assert.Contains(@"windows-client policy deny  'Get-Item C:\l''x'", w.Run(null, "exec", "--host", "w1", "--", "Get-Item", @"C:\l'x").Err);
 
         var json = w.Run("Get-Item x\n", "exec", "--host", "w1", "--json", "--command-stdin");
         Assert.Equal(253, json.Code);
@@ -117,6 +118,7 @@ public sealed class CommandTests
         var upload = w.Run(null, "upload", "--host", "w1", w.File("a.txt", "x"), @"C:\out\");
         Assert.Equal(253, upload.Code);
         Assert.Contains(@"policy allow-upload 'C:\out\a.txt'", upload.Err);
+        Assert.Contains(@"policy allow-upload 'C:\l''out\a.txt'", w.Run(null, "upload", "--host", "w1", w.File("a.txt", "x"), @"C:\l'out\").Err);
     }
 
     [Fact]

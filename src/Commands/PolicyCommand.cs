@@ -78,11 +78,17 @@ public static class PolicyCommand
             yield break;
         }
 
-        // The command is wrapped in single quotes; a single quote inside it is doubled, as
-        // PowerShell reads it in a single-quoted string.
-        yield return $"windows-client policy allow '{command.Replace("'", "''")}'   # autoriser toujours";
-        yield return $"windows-client policy deny  '{command.Replace("'", "''")}'   # refuser toujours";
+        // The command is wrapped in single quotes by SingleQuoted, so a single quote inside it
+        // cannot end the quoting early.
+        yield return $"windows-client policy allow {SingleQuoted(command)}   # autoriser toujours";
+        yield return $"windows-client policy deny  {SingleQuoted(command)}   # refuser toujours";
     }
+
+    /// <summary>
+    /// Texte entre guillemets simples, à coller dans PowerShell : un guillemet simple intérieur y est
+    /// doublé, comme PowerShell le lit dans une chaîne entre guillemets simples.
+    /// </summary>
+    internal static string SingleQuoted(string text) => "'" + text.Replace("'", "''") + "'";
 
     private static int Check(PolicyStore policy, string command)
     {

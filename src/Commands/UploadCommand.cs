@@ -197,9 +197,8 @@ public static class UploadCommand
     {
         Terminal.Diagnostic("upload non autorisé par la politique (liste upload) pour le chemin distant : " + remotePath);
         Terminal.Diagnostic("demandez l'autorisation à l'utilisateur puis :");
-        // The path is placed between single quotes so it can be pasted into a shell; a single
-        // quote inside the path is doubled, as PowerShell reads it in a single-quoted string.
-        Terminal.Diagnostic("  windows-client policy allow-upload '" + remotePath.Replace("'", "''") + "'   # motif exact ou avec *");
+        // The path is quoted the same way as the policy suggestions, so it can be pasted into PowerShell.
+        Terminal.Diagnostic("  windows-client policy allow-upload " + PolicyCommand.SingleQuoted(remotePath) + "   # motif exact ou avec *");
     }
 
     private static void EmitJson(bool json, string host, string localPath, string remotePath, PolicyDecisionEnum decision,

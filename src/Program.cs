@@ -86,17 +86,17 @@ public static class Program
         if (remaining.Count == 0 || remaining[0] is "--help" or "-h" or "help")
         {
             PrintHelp();
-            return 0;
+            return ExitCodes.Success;
         }
         if (remaining[0] is "--version" or "-v")
         {
             Terminal.Out("windows-client " + ResolveVersion());
-            return 0;
+            return ExitCodes.Success;
         }
         if (remaining[0] is "--readme" or "readme")
         {
             Terminal.Out(EmbeddedReadme.Load());
-            return 0;
+            return ExitCodes.Success;
         }
 
         string command = remaining[0];
@@ -114,7 +114,7 @@ public static class Program
             "policy" => PolicyCommand.Run(rest, configDirectory),
             "host" => HostCommand.Run(rest, configDirectory),
             "session" => SessionCommand.Run(rest, configDirectory),
-            _ => throw new CliException(252, "commande inconnue : " + command + " (voir `windows-client --help`)"),
+            _ => throw new CliException(ExitCodes.ClientError, "commande inconnue : " + command + " (voir `windows-client --help`)"),
         };
     }
 
@@ -150,7 +150,7 @@ public static class Program
             {
                 if (i + 1 >= args.Length)
                 {
-                    throw new CliException(252, "valeur manquante pour --config-dir.");
+                    throw new CliException(ExitCodes.ClientError, "valeur manquante pour --config-dir.");
                 }
                 configDirectory = args[++i];
             }
@@ -158,7 +158,7 @@ public static class Program
             {
                 if (i + 1 >= args.Length)
                 {
-                    throw new CliException(252, "valeur manquante pour --session.");
+                    throw new CliException(ExitCodes.ClientError, "valeur manquante pour --session.");
                 }
                 sessionId = args[++i];
             }

@@ -27,7 +27,7 @@ public static class ExecCommand
                 case "--timeout":
                     string raw = NextValue(args, ref i, "--timeout");
                     if (!int.TryParse(raw, out int secs) || secs < 0)
-                        throw new CliException(252,
+                        throw new CliException(ExitCodes.ClientError,
                             "valeur de --timeout invalide : " + raw + " (secondes ≥ 0 ; 0 = illimité).");
                     timeoutSeconds = secs;
                     break;
@@ -44,16 +44,16 @@ public static class ExecCommand
                     i = args.Count;
                     break;
                 default:
-                    throw new CliException(252, "option inconnue pour exec : " + args[i]);
+                    throw new CliException(ExitCodes.ClientError, "option inconnue pour exec : " + args[i]);
             }
         }
 
         if (host is null)
-            throw new CliException(252, "option --host requise.");
+            throw new CliException(ExitCodes.ClientError, "option --host requise.");
         if (commandStdin && commandArgs is not null)
-            throw new CliException(252, "--command-stdin et `-- <commande…>` s'excluent : choisir une seule source.");
+            throw new CliException(ExitCodes.ClientError, "--command-stdin et `-- <commande…>` s'excluent : choisir une seule source.");
         if (!commandStdin && (commandArgs is null || commandArgs.Count == 0))
-            throw new CliException(252, "commande manquante — la commande PowerShell distante suit `--`, ou arrive sur stdin avec --command-stdin.");
+            throw new CliException(ExitCodes.ClientError, "commande manquante — la commande PowerShell distante suit `--`, ou arrive sur stdin avec --command-stdin.");
 
         // With --command-stdin the whole command text comes from stdin; otherwise the tokens after
         // "--" are joined with single spaces, e.g. "Get-Item", "C:\x" gives "Get-Item C:\x".
@@ -76,7 +76,7 @@ public static class ExecCommand
             Terminal.Diagnostic("commande refusée par la politique (deny : " + evaluation.MatchedRule + ").");
             EmitResultJson(json, host, command, evaluation, null, "", "", false, 0, false);
             SessionLogger.LogExec(session, host, command, PolicyDecisionEnum.Deny, once, null, 0, false, "", "", false);
-            return 254;
+            return ExitCodes.PolicyDenied;
         }
         // Without --once an unknown command stops here with 253, before credentials load, so
         // nothing runs remotely until approved.
@@ -90,7 +90,7 @@ public static class ExecCommand
             Terminal.Diagnostic("  windows-client exec --once …            # autoriser une seule fois");
             EmitResultJson(json, host, command, evaluation, null, "", "", false, 0, false);
             SessionLogger.LogExec(session, host, command, PolicyDecisionEnum.Unknown, once, null, 0, false, "", "", false);
-            return 253;
+            return ExitCodes.PolicyUnknown;
         }
         // Reaching this point with Unknown means --once was given; the note makes clear no rule is
         // saved.
@@ -188,7 +188,7 @@ public static class ExecCommand
     {
         // An option given last with no value fails with 252 instead of reading past the end.
         if (index + 1 >= args.Count)
-            throw new CliException(252, "valeur manquante pour " + option + ".");
+            throw new CliException(ExitCodes.ClientError, "valeur manquante pour " + option + ".");
         index++;
         return args[index];
     }

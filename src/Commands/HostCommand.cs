@@ -206,7 +206,7 @@ public static class HostCommand
         // Verification runs after both stores are written, so a failed check never undoes the
         // registration.
         VerifyBestEffort(alias, host, credential, configStore);
-        return 0;
+        return ExitCodes.Success;
     }
 
     /// <summary>`host add` du transport winrm (RFC-001 §5.2.1) — transport E16.</summary>
@@ -388,12 +388,12 @@ public static class HostCommand
         if (!removed)
         {
             Terminal.Diagnostic($"hôte inconnu : {alias} — rien à supprimer.");
-            return 0;
+            return ExitCodes.Success;
         }
 
         configStore.Save();
         Terminal.Diagnostic($"hôte supprimé : {alias}");
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static int List(AppConfigStore configStore, bool json)
@@ -403,13 +403,13 @@ public static class HostCommand
             // Aliases clés bruts, jamais de secret — RFC-001 §5.2.3, sortie figée.
             Terminal.Out(System.Text.Json.JsonSerializer.Serialize(
                 configStore.Config.Hosts, JsonDefaults.Output));
-            return 0;
+            return ExitCodes.Success;
         }
 
         if (configStore.Config.Hosts.Count == 0)
         {
             Terminal.Out("(aucun hôte déclaré)");
-            return 0;
+            return ExitCodes.Success;
         }
 
         // Keys are sorted ordinally, so the listing order does not depend on culture.
@@ -428,7 +428,7 @@ public static class HostCommand
                          $"[empreinte : {marker}]");
         }
 
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static int Test(AppConfigStore configStore, CredentialStore credentialStore, IReadOnlyList<string> args)

@@ -39,20 +39,20 @@ public static class PolicyCommand
                     toAllowList: true);
                 // The Add, AddUpload and Remove calls are expected to persist their own changes,
                 // because Run returns right after them.
-                return (int)ExitCodes.Success;
+                return ExitCodes.Success;
             case "deny":
                 policy.Add(
                     SingleText(rest, PatternStdin, "motif", "policy deny (<motif> | --pattern-stdin)"),
                     toAllowList: false);
-                return (int)ExitCodes.Success;
+                return ExitCodes.Success;
             case "allow-upload":
                 policy.AddUpload(
                     SingleText(rest, PatternStdin, "motif distant", "policy allow-upload (<motif-distant> | --pattern-stdin)"));
-                return (int)ExitCodes.Success;
+                return ExitCodes.Success;
             case "remove":
                 policy.Remove(
                     SingleText(rest, PatternStdin, "motif", "policy remove (<motif> | --pattern-stdin)"));
-                return (int)ExitCodes.Success;
+                return ExitCodes.Success;
             case "list":
                 return List(policy, rest.Contains("--json"));
             default:
@@ -104,9 +104,9 @@ public static class PolicyCommand
         // scripts can tell an unmatched command from a refused one.
         return evaluation.Decision switch
         {
-            PolicyDecisionEnum.Allow => (int)ExitCodes.Success,
-            PolicyDecisionEnum.Deny => (int)ExitCodes.PolicyDenied,
-            _ => (int)ExitCodes.PolicyUnknown,
+            PolicyDecisionEnum.Allow => ExitCodes.Success,
+            PolicyDecisionEnum.Deny => ExitCodes.PolicyDenied,
+            _ => ExitCodes.PolicyUnknown,
         };
     }
 
@@ -123,14 +123,14 @@ public static class PolicyCommand
             };
 
             Terminal.Out(System.Text.Json.JsonSerializer.Serialize(payload, JsonDefaults.Output));
-            return (int)ExitCodes.Success;
+            return ExitCodes.Success;
         }
 
         PrintSection("allow", policy.Allow);
         PrintSection("deny", policy.Deny);
         PrintSection("upload", policy.Upload);
 
-        return (int)ExitCodes.Success;
+        return ExitCodes.Success;
     }
 
     private static void PrintSection(string name, IReadOnlyCollection<string> patterns)

@@ -106,7 +106,7 @@ public static class UploadCommand
 
         if (!File.Exists(localPath))
         {
-            throw new CliException((int)ExitCode.ExecutionFailure, "fichier local introuvable : " + localPath);
+            throw new CliException((int)ExitCode.ConfigError, "fichier local introuvable : " + localPath);
         }
 
         HostCredential credential = CredentialStore.Load(configDirectory).Require(hostName);

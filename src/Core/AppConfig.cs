@@ -57,7 +57,7 @@ public sealed class HostConfig
         if (string.IsNullOrEmpty(HostName) || string.IsNullOrEmpty(UserName) || AuthMethod is null)
         {
             throw new CliException(
-                250,
+                ExitCodes.ConfigError,
                 "hôte " + alias + " incomplet (hostName/userName/authMethod) — re-déclarer l'hôte (`windows-client host add`).");
         }
         bool compatible = Type == HostTypeEnum.Winrm
@@ -66,7 +66,7 @@ public sealed class HostConfig
         if (!compatible)
         {
             throw new CliException(
-                250,
+                ExitCodes.ConfigError,
                 "méthode d'authentification "
                     + AuthMethod.ToString()!.ToLowerInvariant()
                     + " incompatible avec le type "
@@ -81,7 +81,7 @@ public sealed class HostConfig
         if (Type == HostTypeEnum.Winrm && AuthMethod == AuthMethodEnum.Basic && !EffectiveUseSsl)
         {
             throw new CliException(
-                250,
+                ExitCodes.ConfigError,
                 "l'hôte "
                     + alias
                     + " utilise basic sans https — re-déclarer l'hôte avec --ssl (E02).");
@@ -122,7 +122,7 @@ public sealed class AppConfigStore
         }
         catch (System.Text.Json.JsonException e)
         {
-            throw new CliException(250, "fichier de configuration invalide (" + filePath + ") : " + e.Message);
+            throw new CliException(ExitCodes.ConfigError, "fichier de configuration invalide (" + filePath + ") : " + e.Message);
         }
     }
 
@@ -130,7 +130,7 @@ public sealed class AppConfigStore
     {
         if (!Config.Hosts.TryGetValue(alias, out HostConfig? host))
         {
-            throw new CliException(250, "hôte inconnu : " + alias + " (voir `windows-client host list`)");
+            throw new CliException(ExitCodes.ConfigError, "hôte inconnu : " + alias + " (voir `windows-client host list`)");
         }
         return host;
     }

@@ -39,7 +39,7 @@ public sealed class CredentialStore
         }
         catch (JsonException e)
         {
-            throw new CliException(250, "fichier d'identifiants invalide (" + filePath + ") : " + e.Message);
+            throw new CliException(ExitCodes.ConfigError, "fichier d'identifiants invalide (" + filePath + ") : " + e.Message);
         }
     }
 
@@ -47,7 +47,7 @@ public sealed class CredentialStore
     {
         if (!_credentials.TryGetValue(alias, out HostCredential? credential))
         {
-            throw new CliException(250, "aucun identifiant enregistré pour l'hôte " + alias + " — re-déclarer l'hôte (`windows-client host add`).");
+            throw new CliException(ExitCodes.ConfigError, "aucun identifiant enregistré pour l'hôte " + alias + " — re-déclarer l'hôte (`windows-client host add`).");
         }
         return credential;
     }

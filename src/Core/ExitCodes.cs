@@ -3,7 +3,7 @@ namespace WindowsClient.Console.Core;
 /// <summary>Codes de sortie des erreurs levées par la politique et les transports (voir Program).</summary>
 public static class CliExitCode
 {
-    public const int PolicyDeny = ExitCodes.ConfigError;
+    public const int ConfigError = ExitCodes.ConfigError;
     public const int ParseError = ExitCodes.ClientError;
     public const int TransportError = ExitCodes.TransportError;
 }
@@ -26,7 +26,7 @@ public static class ExitCodes
 public enum ExitCode
 {
     Success = ExitCodes.Success,
-    ExecutionFailure = ExitCodes.ConfigError,
+    ConfigError = ExitCodes.ConfigError,
     UsageError = ExitCodes.ClientError,
     UploadNotAllowed = ExitCodes.PolicyUnknown,
 }

@@ -126,7 +126,7 @@ public static class OpensshRunner
         }
         if (endsWithSeparator)
         {
-            throw new CliException(CliExitCode.PolicyDeny,
+            throw new CliException(CliExitCode.ConfigError,
                 Exists(sftp, normalized) ? $"le chemin distant n'est pas un répertoire : {remotePath}" : $"chemin distant absent : {remotePath}");
         }
         // A target with no parent, such as a bare root, skips the parent check and is used as
@@ -134,7 +134,7 @@ public static class OpensshRunner
         var parent = RemotePath.Parent(normalized);
         if (parent is not null && !IsDirectory(sftp, parent))
         {
-            throw new CliException(CliExitCode.PolicyDeny, $"répertoire parent absent pour le chemin distant {remotePath} : {parent}");
+            throw new CliException(CliExitCode.ConfigError, $"répertoire parent absent pour le chemin distant {remotePath} : {parent}");
         }
         return normalized;
     }
@@ -147,7 +147,7 @@ public static class OpensshRunner
         var info = new FileInfo(localPath);
         if (!info.Exists)
         {
-            throw new CliException(CliExitCode.PolicyDeny, $"fichier local introuvable : {localPath}");
+            throw new CliException(CliExitCode.ConfigError, $"fichier local introuvable : {localPath}");
         }
         // Metadata is taken before the transfer so the logged size and hash describe the file that
         // was read, even if it changes afterwards.
@@ -188,12 +188,12 @@ public static class OpensshRunner
         AuthMethodEnum.PrivateKey when !string.IsNullOrEmpty(credential.PrivateKey) =>
             new PrivateKeyAuthenticationMethod(host.UserName, LoadPrivateKey(credential)),
         AuthMethodEnum.PrivateKey =>
-            throw new CliException(CliExitCode.PolicyDeny, $"clé privée absente pour {host.UserName}@{host.HostName} — re-déclarer l'hôte (`windows-client host add --key`)."),
+            throw new CliException(CliExitCode.ConfigError, $"clé privée absente pour {host.UserName}@{host.HostName} — re-déclarer l'hôte (`windows-client host add --key`)."),
         AuthMethodEnum.Password when !string.IsNullOrEmpty(credential.Password) =>
             new PasswordAuthenticationMethod(host.UserName, credential.Password),
         AuthMethodEnum.Password =>
-            throw new CliException(CliExitCode.PolicyDeny, $"mot de passe absent pour {host.UserName}@{host.HostName} — re-déclarer l'hôte (`windows-client host add --password-stdin`)."),
-        _ => throw new CliException(CliExitCode.PolicyDeny, $"méthode d'authentification invalide pour un hôte openssh : {host.AuthMethod?.ToString().ToLowerInvariant() ?? "?"}")
+            throw new CliException(CliExitCode.ConfigError, $"mot de passe absent pour {host.UserName}@{host.HostName} — re-déclarer l'hôte (`windows-client host add --password-stdin`)."),
+        _ => throw new CliException(CliExitCode.ConfigError, $"méthode d'authentification invalide pour un hôte openssh : {host.AuthMethod?.ToString().ToLowerInvariant() ?? "?"}")
     };
 
     public static PrivateKeyFile LoadPrivateKey(HostCredential credential)

@@ -58,7 +58,7 @@ public sealed class PolicyStore
         }
         catch (JsonException ex)
         {
-            throw new CliException(CliExitCode.PolicyDeny, $"fichier de politique invalide ({path}) : {ex.Message}");
+            throw new CliException(CliExitCode.ConfigError, $"fichier de politique invalide ({path}) : {ex.Message}");
         }
     }
 

@@ -17,7 +17,7 @@ public static class RemotePath
         string slashes = remotePath.Trim().Replace('/', '\\');
         if (slashes.Length == 0)
         {
-            throw new CliException(252, "chemin distant vide.");
+            throw new CliException(ExitCodes.ClientError, "chemin distant vide.");
         }
 
         bool unc = slashes.StartsWith(@"\\", StringComparison.Ordinal);
@@ -31,7 +31,7 @@ public static class RemotePath
         // chemin littéral.
         if (segments.Any(s => s is "." or ".."))
         {
-            throw new CliException(252, "chemin distant invalide : " + remotePath + " (segments `.`/`..` refusés — la liste d'autorisation s'évalue sur un chemin littéral, E06).");
+            throw new CliException(ExitCodes.ClientError, "chemin distant invalide : " + remotePath + " (segments `.`/`..` refusés — la liste d'autorisation s'évalue sur un chemin littéral, E06).");
         }
 
         if (unc)
@@ -39,7 +39,7 @@ public static class RemotePath
             // A UNC path needs at least a server and a share: "\\srv" alone is rejected.
             if (segments.Count < 2)
             {
-                throw new CliException(252, "chemin distant invalide : " + remotePath + " (chemin UNC incomplet — \\\\serveur\\partage\\… attendu).");
+                throw new CliException(ExitCodes.ClientError, "chemin distant invalide : " + remotePath + " (chemin UNC incomplet — \\\\serveur\\partage\\… attendu).");
             }
 
             return @"\\" + string.Join('\\', segments) + (trailing ? @"\" : "");
@@ -51,7 +51,7 @@ public static class RemotePath
         if (drive.Length != 2 || !char.IsAsciiLetter(drive[0]) || drive[1] != ':'
             || !core.StartsWith(drive + '\\', StringComparison.Ordinal))
         {
-            throw new CliException(252, "chemin distant invalide : " + remotePath + " (chemin Windows absolu attendu, ex. C:\\dossier\\fichier ou \\\\serveur\\partage\\fichier).");
+            throw new CliException(ExitCodes.ClientError, "chemin distant invalide : " + remotePath + " (chemin Windows absolu attendu, ex. C:\\dossier\\fichier ou \\\\serveur\\partage\\fichier).");
         }
 
         List<string> rest = segments.Skip(1).ToList();

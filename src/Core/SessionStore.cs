@@ -89,7 +89,7 @@ public sealed partial class SessionStore
         {
             // Only malformed JSON maps to exit code 250; I/O errors while reading propagate
             // unchanged.
-            throw new CliException(250,
+            throw new CliException(ExitCodes.ConfigError,
                 $"index de sessions invalide ({IndexFilePath}) : {e.Message}");
         }
     }
@@ -147,7 +147,7 @@ public sealed partial class SessionStore
         // A closed session stays closed: reopening it under the same identifier is always refused.
         if (existing.EndedAt is not null)
         {
-            throw new CliException(252,
+            throw new CliException(ExitCodes.ClientError,
                 $"la session {id} est terminée et ne peut pas être réutilisée — choisir un autre identifiant.");
         }
 
@@ -162,7 +162,7 @@ public sealed partial class SessionStore
         {
             if (!ValidIdRegex().IsMatch(id))
             {
-                throw new CliException(252,
+                throw new CliException(ExitCodes.ClientError,
                     $"identifiant de session invalide : {id} (1 à 64 caractères parmi [a-zA-Z0-9_-]).");
             }
 
@@ -170,7 +170,7 @@ public sealed partial class SessionStore
             // Find returned null.
             if (explicitStart && Find(id) is not null)
             {
-                throw new CliException(252, $"la session {id} existe déjà.");
+                throw new CliException(ExitCodes.ClientError, $"la session {id} existe déjà.");
             }
         }
         else

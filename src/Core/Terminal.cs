@@ -47,7 +47,7 @@ public static class Terminal
         // wait for keyboard input.
         if (!System.Console.IsInputRedirected)
         {
-            throw new CliException(252,
+            throw new CliException(ExitCodes.ClientError,
                 $"{label} attendu sur l'entrée standard{(hint is null ? "" : $" ({hint})")} — rien n'y est redirigé.");
         }
 
@@ -74,7 +74,7 @@ public static class Terminal
         // stream.
         if (text.Length == 0)
         {
-            throw new CliException(252, $"{label} vide reçu sur stdin.");
+            throw new CliException(ExitCodes.ClientError, $"{label} vide reçu sur stdin.");
         }
 
         return text;

@@ -61,7 +61,7 @@ public sealed class WinrmRunner : IDisposable
     {
         if (string.IsNullOrEmpty(credential.Password))
         {
-            throw new CliException(250, $"mot de passe absent pour {host.UserName}@{host.HostName} — re-déclarer l'hôte (`windows-client host add`).");
+            throw new CliException(ExitCodes.ConfigError, $"mot de passe absent pour {host.UserName}@{host.HostName} — re-déclarer l'hôte (`windows-client host add`).");
         }
 
         var handler = new SocketsHttpHandler
@@ -94,11 +94,11 @@ public sealed class WinrmRunner : IDisposable
                 if (!host.EffectiveUseSsl)
                 {
                     // Garde E02 (re-vérification au runtime) : basic en clair trahirait le mot de passe en B64.
-                    throw new CliException(250, $"l'hôte {alias} utilise basic sans https — re-déclarer l'hôte avec --ssl (E02).");
+                    throw new CliException(ExitCodes.ConfigError, $"l'hôte {alias} utilise basic sans https — re-déclarer l'hôte avec --ssl (E02).");
                 }
                 break;
             default:
-                throw new CliException(250, $"méthode d'authentification invalide pour un hôte winrm : {host.AuthMethod?.ToString().ToLowerInvariant() ?? "?"}");
+                throw new CliException(ExitCodes.ConfigError, $"méthode d'authentification invalide pour un hôte winrm : {host.AuthMethod?.ToString().ToLowerInvariant() ?? "?"}");
         }
 
         var http = new HttpClient(handler)
@@ -178,7 +178,7 @@ public sealed class WinrmRunner : IDisposable
         var response = Invoke(ActionCreate, optionSet, shell, ReceiveOperationTimeout);
         string? shellId = response.Descendants(Rsp + "ShellId").FirstOrDefault()?.Value
             ?? response.Descendants(Wsman + "Selector").FirstOrDefault(s => (string?)s.Attribute("Name") == "ShellId")?.Value
-            ?? throw new CliException(255, $"réponse WinRM inattendue de {_host.HostName} : ShellId absent.");
+            ?? throw new CliException(ExitCodes.TransportError, $"réponse WinRM inattendue de {_host.HostName} : ShellId absent.");
 
         _shellId = shellId;
         // Persisting only after the Create call succeeds means a fingerprint is saved only once a
@@ -301,7 +301,7 @@ public sealed class WinrmRunner : IDisposable
         if (probe.TimedOut || probe.RemoteExitCode is not 0)
         {
             string detail = stderr.Text().Trim();
-            throw new CliException(255, "sonde du chemin distant impossible sur " + _host.HostName + (detail.Length == 0 ? "" : " : " + detail));
+            throw new CliException(ExitCodes.TransportError, "sonde du chemin distant impossible sur " + _host.HostName + (detail.Length == 0 ? "" : " : " + detail));
         }
 
         string verdict = stdout.Text().Trim();
@@ -312,16 +312,16 @@ public sealed class WinrmRunner : IDisposable
             // A trailing separator demands an existing directory; this case runs only after "dir"
             // fails, so "file", "new" and "absent" all become errors here.
             case var _ when trailing:
-                throw new CliException(250, verdict == "file"
+                throw new CliException(ExitCodes.ConfigError, verdict == "file"
                     ? "le chemin distant n'est pas un répertoire : " + remotePath
                     : "chemin distant absent : " + remotePath);
             case "file":
             case "new":
                 return trimmed;
             case "absent":
-                throw new CliException(250, "répertoire parent absent pour le chemin distant " + remotePath + " : " + RemotePath.Parent(trimmed));
+                throw new CliException(ExitCodes.ConfigError, "répertoire parent absent pour le chemin distant " + remotePath + " : " + RemotePath.Parent(trimmed));
             default:
-                throw new CliException(255, "réponse de sonde inattendue de " + _host.HostName + " : " + (verdict.Length == 0 ? "(vide)" : verdict));
+                throw new CliException(ExitCodes.TransportError, "réponse de sonde inattendue de " + _host.HostName + " : " + (verdict.Length == 0 ? "(vide)" : verdict));
         }
     }
 
@@ -330,7 +330,7 @@ public sealed class WinrmRunner : IDisposable
         var localFile = new FileInfo(localPath);
         if (!localFile.Exists)
         {
-            throw new CliException(250, "fichier local introuvable : " + localPath);
+            throw new CliException(ExitCodes.ConfigError, "fichier local introuvable : " + localPath);
         }
 
         var metadata = FileMetadata.OfLocalFile(localFile);
@@ -343,7 +343,7 @@ public sealed class WinrmRunner : IDisposable
         // case-insensitively, detects any corruption on the way.
         if (!string.Equals(remoteSha, metadata.Sha256, StringComparison.OrdinalIgnoreCase))
         {
-            throw new CliException(255, $"empreinte SHA-256 distante inattendue pour {effectiveRemotePath} : {remoteSha} (locale : {metadata.Sha256}) — transfert corrompu.");
+            throw new CliException(ExitCodes.TransportError, $"empreinte SHA-256 distante inattendue pour {effectiveRemotePath} : {remoteSha} (locale : {metadata.Sha256}) — transfert corrompu.");
         }
 
         DebugLog.RecordTransfer(_alias, localPath, effectiveRemotePath, metadata);
@@ -402,12 +402,12 @@ public sealed class WinrmRunner : IDisposable
         trace.Complete(timedOut ? null : exitCode, timedOut);
         if (timedOut)
         {
-            throw new CliException(255, "délai d'inactivité dépassé pendant l'écriture distante vers " + destinationPath + ".");
+            throw new CliException(ExitCodes.TransportError, "délai d'inactivité dépassé pendant l'écriture distante vers " + destinationPath + ".");
         }
         if (exitCode is not 0)
         {
             string hint = stderr.Text().Trim();
-            throw new CliException(255, "upload impossible vers " + destinationPath + (hint.Length == 0 ? "" : " : " + hint));
+            throw new CliException(ExitCodes.TransportError, "upload impossible vers " + destinationPath + (hint.Length == 0 ? "" : " : " + hint));
         }
 
         return stdout.Text().Trim();
@@ -481,7 +481,7 @@ public sealed class WinrmRunner : IDisposable
 
         var response = Invoke(ActionCommand, optionSet, body, ReceiveOperationTimeout);
         return response.Descendants(Rsp + "CommandId").FirstOrDefault()?.Value
-            ?? throw new CliException(255, $"réponse WinRM inattendue de {_host.HostName} : CommandId absent.");
+            ?? throw new CliException(ExitCodes.TransportError, $"réponse WinRM inattendue de {_host.HostName} : CommandId absent.");
     }
 
     private ReceiveRound Receive(string commandId, TimeSpan operationTimeout)
@@ -598,7 +598,7 @@ public sealed class WinrmRunner : IDisposable
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 throw new CliException(
-                    255,
+                    ExitCodes.TransportError,
                     $"authentification refusée par {_host.HostName} pour {_host.UserName} " +
                     $"(méthode {_host.AuthMethod?.ToString().ToLowerInvariant()}).");
             }
@@ -615,7 +615,7 @@ public sealed class WinrmRunner : IDisposable
         }
         catch (Exception ex)
         {
-            throw new CliException(255, $"réponse WinRM illisible de {_host.HostName} : {ex.Message}");
+            throw new CliException(ExitCodes.TransportError, $"réponse WinRM illisible de {_host.HostName} : {ex.Message}");
         }
     }
 
@@ -645,7 +645,7 @@ public sealed class WinrmRunner : IDisposable
         }
 
         string detail = string.IsNullOrEmpty(message) ? "" : " : " + message;
-        return new CliException(255, $"erreur WinRM de {_host.HostName} (HTTP {(int)status}){detail}");
+        return new CliException(ExitCodes.TransportError, $"erreur WinRM de {_host.HostName} (HTTP {(int)status}){detail}");
     }
 
     private CliException ConnectionError(Exception ex)
@@ -654,7 +654,7 @@ public sealed class WinrmRunner : IDisposable
         // does not say why validation failed.
         if (_thumbprintMismatch)
         {
-            return new CliException(255,
+            return new CliException(ExitCodes.TransportError,
                 $"empreinte du certificat serveur inattendue pour {_alias} : {_presentedThumbprint} " +
                 $"(attendue : {_host.CertificateThumbprint}). " +
                 "Connexion refusée — vérifier le serveur puis corriger la configuration (`windows-client host add`).");
@@ -662,10 +662,10 @@ public sealed class WinrmRunner : IDisposable
 
         if (ex is OperationCanceledException)
         {
-            return new CliException(255, $"connexion WinRM impossible à {_endpoint} (délai dépassé).");
+            return new CliException(ExitCodes.TransportError, $"connexion WinRM impossible à {_endpoint} (délai dépassé).");
         }
 
-        return new CliException(255, $"connexion WinRM impossible à {_endpoint} ({Root(ex).Message})");
+        return new CliException(ExitCodes.TransportError, $"connexion WinRM impossible à {_endpoint} ({Root(ex).Message})");
     }
 
     private static Exception Root(Exception exception)

@@ -102,12 +102,12 @@ public static class ExecCommand
         TimeSpan idleWindow = TimeSpan.FromSeconds(timeoutSeconds ?? configStore.Config.Defaults.TimeoutSeconds);
         // Session log copies are kept separately and capped at 64 KiB per stream, so a large
         // output cannot bloat the log even when the JSON result keeps more.
-        var logStdout = new CappedBuffer(65536);
-        var logStderr = new CappedBuffer(65536);
+        var logStdout = new CappedBuffer(CappedBuffer.SessionLogMaxBytes);
+        var logStderr = new CappedBuffer(CappedBuffer.SessionLogMaxBytes);
         // Only --json keeps the output in memory for the result object, capped at 1 MiB per
         // stream; without --json the output is streamed straight to the terminal instead.
-        CappedBuffer? resultStdout = json ? new CappedBuffer(1 << 20) : null;
-        CappedBuffer? resultStderr = json ? new CappedBuffer(1 << 20) : null;
+        CappedBuffer? resultStdout = json ? new CappedBuffer(CappedBuffer.JsonOutputMaxBytes) : null;
+        CappedBuffer? resultStderr = json ? new CappedBuffer(CappedBuffer.JsonOutputMaxBytes) : null;
         Stream? standardOutput = json ? null : Terminal.StandardOutput();
         Stream? standardError = json ? null : Terminal.StandardError();
 

@@ -194,7 +194,7 @@ public sealed class WinrmRunner : IDisposable
         var stopwatch = Stopwatch.StartNew();
         // Console-mode stdin is on for ordinary commands; uploads in SendFile turn it off because
         // their stdin carries raw file bytes.
-        string commandId = StartCommand("powershell.exe", PowerShellEnvelope.BuildArguments(command), consoleModeStdin: true);
+        string commandId = StartCommand(PowerShellEnvelope.WindowsPowerShellExecutable, PowerShellEnvelope.BuildArguments(command), consoleModeStdin: true);
         var (exitCode, timedOut) = ReceiveUntilDone(commandId, timeout,
             (b, n) => { trace.WriteStdout(b, n); onStdout(b, n); },
             (b, n) => { trace.WriteStderr(b, n); onStderr(b, n); });
@@ -307,18 +307,18 @@ public sealed class WinrmRunner : IDisposable
         string verdict = stdout.Text().Trim();
         switch (verdict)
         {
-            case "dir":
+            case TransferScripts.ProbeDirectory:
                 return RemotePath.Combine(trimmed, fileName);
             // A trailing separator demands an existing directory; this case runs only after "dir"
             // fails, so "file", "new" and "absent" all become errors here.
             case var _ when trailing:
-                throw new CliException(ExitCodes.ConfigError, verdict == "file"
+                throw new CliException(ExitCodes.ConfigError, verdict == TransferScripts.ProbeFile
                     ? "le chemin distant n'est pas un répertoire : " + remotePath
                     : "chemin distant absent : " + remotePath);
-            case "file":
-            case "new":
+            case TransferScripts.ProbeFile:
+            case TransferScripts.ProbeNew:
                 return trimmed;
-            case "absent":
+            case TransferScripts.ProbeAbsent:
                 throw new CliException(ExitCodes.ConfigError, "répertoire parent absent pour le chemin distant " + remotePath + " : " + RemotePath.Parent(trimmed));
             default:
                 throw new CliException(ExitCodes.TransportError, "réponse de sonde inattendue de " + _host.HostName + " : " + (verdict.Length == 0 ? "(vide)" : verdict));
@@ -355,7 +355,7 @@ public sealed class WinrmRunner : IDisposable
     {
         using var trace = DebugTrace.Begin(_alias, _host.Transport, "upload " + localPath + " -> " + destinationPath);
         var arguments = "-NoProfile -NonInteractive -EncodedCommand " + PowerShellEnvelope.EncodeCommand(TransferScripts.BuildReceiver(destinationPath));
-        string commandId = StartCommand("powershell.exe", arguments, consoleModeStdin: false);
+        string commandId = StartCommand(PowerShellEnvelope.WindowsPowerShellExecutable, arguments, consoleModeStdin: false);
 
         var stdout = new CappedBuffer(maxBytes: 64 * 1024);
         var stderr = new CappedBuffer(maxBytes: 64 * 1024);

@@ -63,7 +63,7 @@ public static class ExecCommand
 
         AppConfigStore configStore = AppConfigStore.Load(configDirectory);
         PolicyStore policyStore = PolicyStore.Load(configDirectory);
-        HostConfig host0 = configStore.GetHost(host);
+        HostConfig hostConfig = configStore.GetHost(host);
         SessionStore sessions = SessionStore.Load();
         SessionInfo session = sessions.Resolve(sessionId, configStore.Config.Defaults.SessionInactivityMinutes);
         PolicyEvaluation evaluation = PolicyEvaluator.Evaluate(policyStore, command);
@@ -112,7 +112,7 @@ public static class ExecCommand
         Stream? standardError = json ? null : Terminal.StandardError();
 
         HostCredential credential = CredentialStore.Load(configDirectory).Require(host);
-        RemoteExecution execution = RemoteExecutor.Execute(host, host0, credential, configStore, command, idleWindow,
+        RemoteExecution execution = RemoteExecutor.Execute(host, hostConfig, credential, configStore, command, idleWindow,
             (buffer, count) =>
             {
                 logStdout.Write(buffer, count);
@@ -129,7 +129,7 @@ public static class ExecCommand
                 standardError?.Write(buffer, 0, count);
                 standardError?.Flush();
             },
-            out long durationMs);
+            out long connectMs);
         // The run is logged before any exit path below, so timeouts and missing exit codes are
         // recorded too.
         SessionLogger.LogExec(session, host, command, evaluation.Decision, once, execution.RemoteExitCode,

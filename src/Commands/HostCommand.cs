@@ -461,14 +461,14 @@ public static class HostCommand
             alias, host, credential, configStore,
             ProbeCommand,
             TimeSpan.FromSeconds(configStore.Config.Defaults.TimeoutSeconds),
-            stdout.Write, stderr.Write, out var previousDispositionMs);
+            stdout.Write, stderr.Write, out var connectMs);
 
         var fingerprint = host.Type is HostTypeEnum.Openssh
             ? host.HostKeyFingerprint
             : (host.EffectiveUseSsl ? host.CertificateThumbprint : "(sans objet en http)");
         Terminal.Out($"empreinte   : {fingerprint ?? "(absente)"}");
 
-        Terminal.Out($"connexion   : ok ({previousDispositionMs} ms)");
+        Terminal.Out($"connexion   : ok ({connectMs} ms)");
         var version = stdout.Text().Trim();
         Terminal.Out($"powershell  : {(version.Length > 0 ? version : "?")}");
         Terminal.Out(

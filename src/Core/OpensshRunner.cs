@@ -218,17 +218,17 @@ public static class OpensshRunner
     {
         // A timeout of zero or less disables the inactivity limit, so the command may run
         // indefinitely.
-        var timer = timeout > TimeSpan.Zero;
+        var bounded = timeout > TimeSpan.Zero;
         using var trace = DebugTrace.Begin(alias, transport, originalCommand);
         using var command = client.CreateCommand(sentCommandLine);
         var watch = Stopwatch.StartNew();
         // This watch is restarted on every output chunk, so the timeout measures silence, not
         // total runtime.
         var quiescence = Stopwatch.StartNew();
-        var async = command.BeginExecute();
+        var asyncResult = command.BeginExecute();
         var timedOut = false;
-        var transportLost = false;
-        while (!async.IsCompleted)
+        var exitedBeforeCompletion = false;
+        while (!asyncResult.IsCompleted)
         {
             // A bitwise OR is used so that both streams are always drained; a short-circuit OR
             // would skip stderr whenever stdout had data.
@@ -244,11 +244,11 @@ public static class OpensshRunner
             {
                 // Here the exit status is known but the asynchronous call has not completed; the
                 // loop stops rather than wait on a channel that may never close.
-                transportLost = true;
+                exitedBeforeCompletion = true;
                 break;
             }
             // Délai compté depuis la dernière sortie reçue.
-            if (timer && quiescence.Elapsed > timeout)
+            if (bounded && quiescence.Elapsed > timeout)
             {
                 timedOut = true;
                 break;
@@ -271,7 +271,7 @@ public static class OpensshRunner
             trace.Complete(null, timedOut: true);
             return new RemoteExecution(null, true, watch.ElapsedMilliseconds);
         }
-        if (transportLost && !async.IsCompleted)
+        if (exitedBeforeCompletion && !asyncResult.IsCompleted)
         {
             // The status is read before cancelling so that the cancel cannot overwrite the real
             // exit code.
@@ -280,7 +280,7 @@ public static class OpensshRunner
             trace.Complete(statusBeforeCancel, timedOut: false);
             return new RemoteExecution(statusBeforeCancel, false, watch.ElapsedMilliseconds);
         }
-        command.EndExecute(async);
+        command.EndExecute(asyncResult);
         // EndExecute may flush the last buffered data, so both streams are drained once more.
         Pump(command.OutputStream, (bytes, count) => { trace.WriteStdout(bytes, count); onStdout(bytes, count); });
         Pump(command.ExtendedOutputStream, (bytes, count) => { trace.WriteStderr(bytes, count); onStderr(bytes, count); });

@@ -627,9 +627,9 @@ public sealed class WinrmRunner : IDisposable
         {
             var document = XDocument.Parse(responseText);
             faultCode = (string?)document.Descendants(Fault + "WSManFault").FirstOrDefault()?.Attribute("Code");
-            var soapFault = document.Descendants(S + "Reason").Elements(S + "Text").FirstOrDefault()?.Value.Trim();
+            var soapReason = document.Descendants(S + "Reason").Elements(S + "Text").FirstOrDefault()?.Value.Trim();
             var wsManMessage = document.Descendants(Fault + "Message").FirstOrDefault()?.Value.Trim();
-            message = soapFault ?? wsManMessage;
+            message = soapReason ?? wsManMessage;
         }
         catch
         {

@@ -122,7 +122,7 @@ public static class PolicyCommand
                 upload = policy.Upload.Order().ToList(),
             };
 
-            Terminal.Out(System.Text.Json.JsonSerializer.Serialize(payload, JsonDefaults.Output));
+            Terminal.Out(JsonSerializer.Serialize(payload, JsonDefaults.Output));
             return ExitCodes.Success;
         }
 

@@ -21,9 +21,7 @@ public static class RemoteExecutor
             // The command line is built before the stopwatch starts, so connectMs covers only
             // connection and authentication.
             string commandLine = PowerShellEnvelope.BuildCommandLine(host.EffectiveShell, command);
-            var sw = new Stopwatch();
-
-            sw.Start();
+            var sw = Stopwatch.StartNew();
             using SshClient client = OpensshRunner.Connect(alias, host, credential, configStore);
             // Read right after Connect returns; the command's own duration is reported separately
             // in the result's DurationMs.

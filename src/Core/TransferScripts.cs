@@ -26,10 +26,8 @@ public static class TransferScripts
         // UTF-16 LE matches PowerShell's Encoding.Unicode, and base64 contains no quote, so
         // wrapping it in single quotes needs no escaping.
         var encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(path));
-        var embed = $"[System.Text.Encoding]::Unicode.GetString(" +
-                    $"[System.Convert]::FromBase64String('{encoded}'))";
-
-        return embed;
+        return $"[System.Text.Encoding]::Unicode.GetString(" +
+               $"[System.Convert]::FromBase64String('{encoded}'))";
     }
 
     /// <summary>
@@ -40,15 +38,14 @@ public static class TransferScripts
     {
         var destination = Embed(destinationPath);
         // Container is tested first because a bare Test-Path is also true for folders.
-        var script = $"$p = {destination}\n" +
-                     $"if (Test-Path -LiteralPath $p -PathType Container) {{ '{ProbeDirectory}' }}\n" +
-                     $"elseif (Test-Path -LiteralPath $p) {{ '{ProbeFile}' }}\n" +
-                     "else {\n" +
-                     "$parent = [System.IO.Path]::GetDirectoryName($p)\n" +
-                     $"if ($parent -and (Test-Path -LiteralPath $parent -PathType Container)) {{ '{ProbeNew}' }}" +
-                     $" else {{ '{ProbeAbsent}' }}\n" +
-                     "}\n";
-        return script;
+        return $"$p = {destination}\n" +
+               $"if (Test-Path -LiteralPath $p -PathType Container) {{ '{ProbeDirectory}' }}\n" +
+               $"elseif (Test-Path -LiteralPath $p) {{ '{ProbeFile}' }}\n" +
+               "else {\n" +
+               "$parent = [System.IO.Path]::GetDirectoryName($p)\n" +
+               $"if ($parent -and (Test-Path -LiteralPath $parent -PathType Container)) {{ '{ProbeNew}' }}" +
+               $" else {{ '{ProbeAbsent}' }}\n" +
+               "}\n";
     }
 
     /// <summary>
@@ -58,7 +55,7 @@ public static class TransferScripts
     /// </summary>
     public static string BuildReceiver(string destinationPath)
     {
-        var receiver =
+        return
             "$ErrorActionPreference = 'Stop'\n" +
             "$destinationPath = " +
             Embed(destinationPath) +
@@ -77,7 +74,5 @@ public static class TransferScripts
             "[System.Console]::Error.WriteLine($_.ToString())\n" +
             "exit 1\n" +
             "}\n";
-
-        return receiver;
     }
 }

@@ -5,11 +5,11 @@ namespace WindowsClient.Console.Commands;
 
 /// <summary>
 /// `windows-client policy check / allow / deny / allow-upload / remove / list` —
-/// la politique locale, MVP seul gardien de l'exécution (RFC-001 §5.3, §5.1.3).
+/// la politique locale, seul gardien de l'exécution (RFC-001 §5.3, §5.1.3).
 /// </summary>
 public static class PolicyCommand
 {
-    // E15-OVR-01 : `policy add` devient `policy allow`, `-stdin` devient
+    // `policy add` devient `policy allow`, `-stdin` devient
     // `-pattern-stdin`, seule forme acceptée.
     private const string PatternStdin = "--pattern-stdin";
     private const string CommandStdin = "--command-stdin";
@@ -61,7 +61,7 @@ public static class PolicyCommand
         }
     }
 
-    /// <summary>Suggestion de PAIRE autorisation/interdiction depuis une commande (E15 réalisation §5.5).</summary>
+    /// <summary>Suggestion de PAIRE autorisation/interdiction depuis une commande.</summary>
     public static IEnumerable<string> SuggestRules(string command)
     {
         // Une commande contenant un guillemet double ne peut pas être suggérée sûrement

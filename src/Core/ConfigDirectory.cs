@@ -6,7 +6,7 @@ public static class ConfigDirectory
     public const string EnvironmentVariable = "WINDOWSCLIENT_HOME";
     public const string DirectoryName = ".windows-client";
 
-    /// <summary>Nom de l'outil, sous-dossier des journaux (LOT K).</summary>
+    /// <summary>Nom de l'outil, sous-dossier des journaux.</summary>
     public const string ToolName = "windows-client";
 
     /// <summary>
@@ -23,7 +23,7 @@ public static class ConfigDirectory
 
     /// <summary>
     /// Mémorise le mode de résolution de <see cref="Current"/> pour le repli
-    /// de lecture (LOT G) : <see cref="ResolveReadFile"/> ne replie sur le
+    /// de lecture : <see cref="ResolveReadFile"/> ne replie sur le
     /// répertoire de l'exécutable que pour la valeur PAR DÉFAUT (local), pas
     /// pour un --config-dir ou un WINDOWSCLIENT_HOME explicites.
     /// </summary>
@@ -67,7 +67,7 @@ public static class ConfigDirectory
     public static string Current { get; private set; } = Path.Combine(Environment.CurrentDirectory, DirectoryName);
 
     /// <summary>
-    /// Résout un fichier de configuration LISIBLE (LOT G ; CDC §1.1.3) : le
+    /// Résout un fichier de configuration LISIBLE (CDC §1.1.3) : le
     /// fichier du répertoire effectif s'il existe, sinon — UNIQUEMENT si rien
     /// n'a été fourni explicitement (--config-dir ou WINDOWSCLIENT_HOME, soit
     /// le mode par défaut, local CWD) — celui du répertoire de l'exécutable.
@@ -84,7 +84,7 @@ public static class ConfigDirectory
         {
             return inDirectory;    // le repli d'exécutable ne concerne que la valeur par DÉFAUT
         }
-        // assembly.location est VIDE pour un AppHost (COR-20) : le binaire
+        // assembly.location est VIDE pour un AppHost : le binaire
         // livré est l'AppHost, il faut le chemin effectif du processus.
         string? binDirectory = Path.GetDirectoryName(Environment.ProcessPath);
         if (binDirectory is null)

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace WindowsClient.Console.Core;
 
 /// <summary>
-/// Gestion des sessions de travail (§19bis, C1) : index <c>logs/sessions/index.json</c> (anti-doublon),
+/// Gestion des sessions de travail (§19bis) : index <c>logs/sessions/index.json</c> (anti-doublon),
 /// créateurs <c>open</c>/<c>complete</c> au premier usage, état actif/zombie/fermée, journal JSON Lines
 /// par session (<see cref="SessionLogger"/>).
 /// </summary>
@@ -17,7 +17,7 @@ public sealed partial class SessionStore
     /// <summary>Fichier d'index (§19bis.4), dans le dossier des sessions.</summary>
     public const string IndexFileName = "index.json";
 
-    /// <summary>Variable d'environnement désactivant tout enregistrement (§19bis.9) ; même effet que <c>--no-session-log</c>.</summary>
+    /// <summary>Variable d'environnement désactivant tout enregistrement (§19bis.9) ; même effet que <c>--no-sessions</c>.</summary>
     public const string DisableEnvironmentVariable = "WINDOWSCLIENT_NO_SESSIONS";
 
     private const string GeneratedIdAlphabet = "abcdefghijklmnopqrstuvwxyz0123456789";
@@ -196,7 +196,7 @@ public sealed partial class SessionStore
         // The implicit-creation notice is suppressed when disabled, since nothing is recorded.
         if (!explicitStart && !Disabled)
         {
-            // Création implicite : une seule ligne par création (§18.5 C1).
+            // Création implicite : une seule ligne par création (§18.5).
             Terminal.Diagnostic($"nouvelle session créée : {session.Id}");
         }
 

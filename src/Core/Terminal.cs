@@ -38,7 +38,7 @@ public static class Terminal
     public static Stream StandardError() => System.Console.OpenStandardError();
 
     /// <summary>
-    /// Entrée de commande : le texte lu sur l'entrée standard (<c>--from-stdin</c>). Échec (rien de
+    /// Entrée de commande : le texte lu sur l'entrée standard (options <c>--…-stdin</c>). Échec (rien de
     /// redirigé, vide) : 252 (§23.6). BOM en tête et retours à la ligne de fin sont retirés.
     /// </summary>
     public static string ReadFromStdin(string label, string? hint = null)
